@@ -24,8 +24,8 @@ namespace QuickClipboard.Tests
 
         /// <summary>
         /// Puts the format/value pairs on the clipboard inside a new domain and runs the program
-        /// there. A byte[] goes on as a MemoryStream and a Size as a Bitmap of that size read from BMP
-        /// data, so that its raw format is Bmp.
+        /// there. A byte[] goes on as a MemoryStream and a Size as a Bitmap of that size read from
+        /// BMP data, so that its raw format is Bmp.
         /// </summary>
         static int Run(string[] args, object[] formatsAndValues, out string output)
         {
