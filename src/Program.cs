@@ -121,9 +121,11 @@ namespace QuickClipboard
                     SaveItAs(ano_Bitmap, ".bmp", ob);
                     break;
                 default:
-                    // Any other format name serves as both folder and suffix. For example, "Object
-                    // Descriptor" becomes "Object Descriptor/copied_dataObject Descriptor".
-                    SaveItAs(t, t, ob);
+                    // Any other format name serves as both folder and suffix, each colon (not
+                    // allowed in Windows paths) made "_". For example, "Object Descriptor" becomes
+                    // "Object Descriptor/copied_dataObject Descriptor".
+                    var name = t.Replace(':', '_');
+                    SaveItAs(name, name, ob);
                     break;
             }
         }

@@ -90,6 +90,7 @@ namespace QuickClipboard.Tests
                 {
                     "PNG", png,
                     "Object Descriptor", descriptor,
+                    "Art::GVML ClipFormat", descriptor,
                     "System.Drawing.Bitmap", new Size(5, 3),
                     "Preferred DropEffect", "move",
                 }, out output);
@@ -104,6 +105,8 @@ namespace QuickClipboard.Tests
             Assert.Equal(png, File.ReadAllBytes(Path.Combine(root, "PNG", "copied_data.png")));
             Assert.Equal(descriptor, File.ReadAllBytes(
                 Path.Combine(root, "Object Descriptor", "copied_dataObject Descriptor")));
+            Assert.Equal(descriptor, File.ReadAllBytes(
+                Path.Combine(root, "Art__GVML ClipFormat", "copied_dataArt__GVML ClipFormat")));
             using (var saved = Image.FromFile(Path.Combine(root, "System.Drawing.Bitmap", "copied_data.bmp")))
             {
                 Assert.Equal(ImageFormat.Png.Guid, saved.RawFormat.Guid);
