@@ -13,21 +13,21 @@ namespace QuickClipboard
     /// </summary>
     static class Program
     {
-        const string ano_Preferred_DropEffect = "Preferred DropEffect";
-        const string ano_InShellDragLoop = "InShellDragLoop";
-        const string ano_Object_Descriptor = "Object Descriptor";
-        const string ano_PowerPoint_12_0_Internal_Theme = "PowerPoint 12.0 Internal Theme";
-        const string ano_PowerPoint_12_0_Internal_Color_Scheme = "PowerPoint 12.0 Internal Color Scheme";
-        const string ano_PowerPoint_12_0_Internal_Shapes = "PowerPoint 12.0 Internal Shapes";
-        const string ano_Art_GVML_ClipFormat = "Art::GVML ClipFormat";
-        const string ano_image_svg_xml = "image/svg+xml";
-        const string ano_PNG = "PNG";
-        const string ano_JFIF = "JFIF";
-        const string ano_GIF = "GIF";
-        const string ano_System_Drawing_Bitmap = "System.Drawing.Bitmap";
-        const string ano_Bitmap = "Bitmap";
-        const string ano_EnhancedMetafile = "EnhancedMetafile";
-        const string ano_MetaFilePict = "MetaFilePict";
+        const string format_Preferred_DropEffect = "Preferred DropEffect";
+        const string format_InShellDragLoop = "InShellDragLoop";
+        const string format_Object_Descriptor = "Object Descriptor";
+        const string format_PowerPoint_12_0_Internal_Theme = "PowerPoint 12.0 Internal Theme";
+        const string format_PowerPoint_12_0_Internal_Color_Scheme = "PowerPoint 12.0 Internal Color Scheme";
+        const string format_PowerPoint_12_0_Internal_Shapes = "PowerPoint 12.0 Internal Shapes";
+        const string format_Art_GVML_ClipFormat = "Art::GVML ClipFormat";
+        const string format_image_svg_xml = "image/svg+xml";
+        const string format_PNG = "PNG";
+        const string format_JFIF = "JFIF";
+        const string format_GIF = "GIF";
+        const string format_System_Drawing_Bitmap = "System.Drawing.Bitmap";
+        const string format_Bitmap = "Bitmap";
+        const string format_EnhancedMetafile = "EnhancedMetafile";
+        const string format_MetaFilePict = "MetaFilePict";
 
         static string folder = "clipboard/";
         /// <summary>
@@ -35,21 +35,21 @@ namespace QuickClipboard
         /// </summary>
         static List<string> knownTypies = new List<string>()
         {
-            ano_Preferred_DropEffect,
-            ano_InShellDragLoop,
-            ano_Object_Descriptor,
-            ano_PowerPoint_12_0_Internal_Theme,
-            ano_PowerPoint_12_0_Internal_Color_Scheme,
-            ano_PowerPoint_12_0_Internal_Shapes,
-            ano_Art_GVML_ClipFormat,
-            ano_image_svg_xml,
-            ano_PNG,
-            ano_JFIF,
-            ano_GIF,
-            ano_System_Drawing_Bitmap,
-            ano_Bitmap,
-            ano_EnhancedMetafile,
-            ano_MetaFilePict,
+            format_Preferred_DropEffect,
+            format_InShellDragLoop,
+            format_Object_Descriptor,
+            format_PowerPoint_12_0_Internal_Theme,
+            format_PowerPoint_12_0_Internal_Color_Scheme,
+            format_PowerPoint_12_0_Internal_Shapes,
+            format_Art_GVML_ClipFormat,
+            format_image_svg_xml,
+            format_PNG,
+            format_JFIF,
+            format_GIF,
+            format_System_Drawing_Bitmap,
+            format_Bitmap,
+            format_EnhancedMetafile,
+            format_MetaFilePict,
         };
 
         /// <summary>
@@ -102,23 +102,23 @@ namespace QuickClipboard
 
             switch (t)
             {
-                case ano_image_svg_xml:
-                    SaveItAs(ano_image_svg_xml, ".svg", ob);
+                case format_image_svg_xml:
+                    SaveItAs(format_image_svg_xml, ".svg", ob);
                     break;
-                case ano_PNG:
-                    SaveItAs(ano_PNG, ".png", ob);
+                case format_PNG:
+                    SaveItAs(format_PNG, ".png", ob);
                     break;
-                case ano_JFIF:
-                    SaveItAs(ano_JFIF, ".jpg", ob);
+                case format_JFIF:
+                    SaveItAs(format_JFIF, ".jpg", ob);
                     break;
-                case ano_GIF:
-                    SaveItAs(ano_GIF, ".gif", ob);
+                case format_GIF:
+                    SaveItAs(format_GIF, ".gif", ob);
                     break;
-                case ano_System_Drawing_Bitmap:
-                    SaveItAs(ano_System_Drawing_Bitmap, ".bmp", ob);
+                case format_System_Drawing_Bitmap:
+                    SaveItAs(format_System_Drawing_Bitmap, ".bmp", ob);
                     break;
-                case ano_Bitmap:
-                    SaveItAs(ano_Bitmap, ".bmp", ob);
+                case format_Bitmap:
+                    SaveItAs(format_Bitmap, ".bmp", ob);
                     break;
                 default:
                     // Any other format name serves as both folder and suffix, each colon (not
