@@ -33,7 +33,7 @@ namespace QuickClipboard
         /// <summary>
         /// Formats tried, in this order; an argument of the form "t=..." replaces this whole list.
         /// </summary>
-        static List<string> knownTypies = new List<string>()
+        static List<string> knownTypes = new List<string>()
         {
             format_Preferred_DropEffect,
             format_InShellDragLoop,
@@ -62,10 +62,10 @@ namespace QuickClipboard
         [STAThread]
         static int Main(string[] args)
         {
-            return PasteKnownTypies(args);
+            return PasteKnownTypes(args);
         }
 
-        private static int PasteKnownTypies(string[] args)
+        private static int PasteKnownTypes(string[] args)
         {
             ResolveEnvs(args);
             int trys = 0;
@@ -75,11 +75,11 @@ namespace QuickClipboard
 
             if (cdo != null)
             {
-                for (int i = 0, end = knownTypies.Count; i < end; i++)
+                for (int i = 0, end = knownTypes.Count; i < end; i++)
                 {
                     try
                     {
-                        PastContent(knownTypies[i], cdo);
+                        PastContent(knownTypes[i], cdo);
                     }
                     catch (Exception)
                     {
@@ -182,18 +182,18 @@ namespace QuickClipboard
                 // "t=PNG,GIF" limits the run to those two formats.
                 if (e.StartsWith("t="))
                 {
-                    SetKnownImgs(e.Substring(2));
+                    SetKnownTypes(e.Substring(2));
                 }
             }
         }
 
-        private static void SetKnownImgs(string v)
+        private static void SetKnownTypes(string v)
         {
-            knownTypies.Clear();
+            knownTypes.Clear();
             // Only the ends of the whole list are trimmed. For "t=PNG, GIF" the second entry is "
             // GIF", with its leading space.
             v = v.Trim();
-            knownTypies.AddRange(v.Split(','));
+            knownTypes.AddRange(v.Split(','));
         }
 
         /// <summary>
