@@ -67,7 +67,7 @@ namespace QuickClipboard
 
         private static int PasteKnownTypes(string[] args)
         {
-            ResolveEnvs(args);
+            ResolveArgs(args);
             int trys = 0;
 
             // Clipboard access needs the single-threaded apartment set by the attribute on Main.
@@ -79,7 +79,7 @@ namespace QuickClipboard
                 {
                     try
                     {
-                        PastContent(knownTypes[i], cdo);
+                        PasteContent(knownTypes[i], cdo);
                     }
                     catch (Exception)
                     {
@@ -94,7 +94,7 @@ namespace QuickClipboard
             return trys;
         }
 
-        private static void PastContent(string t, IDataObject cdo)
+        private static void PasteContent(string t, IDataObject cdo)
         {
             var ob = cdo.GetData(t);
             // Formats absent from the clipboard are skipped and do not count as failures.
@@ -170,7 +170,7 @@ namespace QuickClipboard
             }
         }
 
-        private static void ResolveEnvs(string[] args)
+        private static void ResolveArgs(string[] args)
         {
             if (args != null && args.Length > 0)
             {
