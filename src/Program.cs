@@ -68,7 +68,7 @@ namespace QuickClipboard
         private static int PasteKnownTypes(string[] args)
         {
             ResolveArgs(args);
-            int trys = 0;
+            int result = 0;
 
             // Clipboard access needs the single-threaded apartment set by the attribute on Main.
             var cdo = Clipboard.GetDataObject();
@@ -86,12 +86,12 @@ namespace QuickClipboard
                         // Each format that throws lowers the result by one, so the return value is
                         // minus the number of failed formats. It is 0 when every present format
                         // saved or the clipboard was empty.
-                        trys -= 1;
+                        result -= 1;
                     }
                 }
             }
 
-            return trys;
+            return result;
         }
 
         private static void PasteContent(string t, IDataObject cdo)
