@@ -141,22 +141,19 @@ namespace QuickClipboard
             if (fi.Exists)
                 fi.Delete();
 
-            var saveTo = fi.FullName;
-
-            if (target is Stream)
+            if (target is Stream stream)
             {
-                using (var f = File.Open(saveTo, FileMode.OpenOrCreate))
+                using (var f = File.Open(fi.FullName, FileMode.OpenOrCreate))
                 {
                     // The copy starts at the current position of the source stream; only the
                     // destination is rewound.
                     f.Position = 0;
-                    (target as Stream).CopyTo(f);
+                    stream.CopyTo(f);
                     f.Flush();
                 }
             }
-            else if (target is Image)
+            else if (target is Image img)
             {
-                var img = target as Image;
                 var format = img.RawFormat;
                 // Bitmap and in-memory bitmap data are written as PNG, even under a ".bmp" name.
                 format = GetFormatFallback(format);
@@ -281,7 +278,7 @@ namespace QuickClipboard
             }
         }
 
-        private static object GetFormatExtension(ImageFormat format)
+        private static string GetFormatExtension(ImageFormat format)
         {
             var guid = format.Guid;
             if (guid == ImageFormat.Bmp.Guid)
